@@ -326,7 +326,16 @@ namespace browser_page
             {
                 var jsonData = System.Text.Encoding.UTF8.GetBytes(paramStr);
                 var json = new System.Text.Json.Utf8JsonReader(jsonData);
-                if (!(System.Text.Json.JsonDocument.TryParseValue(ref json, out System.Text.Json.JsonDocument jDoc) && jDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object))
+                bool isObject;
+                try
+                {
+                    isObject = System.Text.Json.JsonDocument.TryParseValue(ref json, out System.Text.Json.JsonDocument jDoc) && jDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                    isObject = false;
+                }
+                if (!isObject)
                 {
                     exception = "参数不正确,给定的参数无法转成JSON对象";
                     returnValue = CefV8Value.CreateBool(false);
