@@ -103,7 +103,10 @@ namespace browser_page
 
         protected override void OnContextReleased(CefBrowser browser, CefFrame frame, CefV8Context context)
         {
-            subscre_item_map.TryRemove(browser.Identifier, out _);
+            if (frame.IsMain)
+            {
+                subscre_item_map.TryRemove(browser.Identifier, out _);
+            }
             base.OnContextReleased(browser, frame, context);
         }
     }

@@ -163,6 +163,9 @@ namespace Xilium.CefGlue
 
         public string Url { get; }
 
+        // The stand-in's browser has one frame, its main frame.
+        public bool IsMain => true;
+
         public CefV8Context V8Context { get; }
 
         public void SendProcessMessage(CefProcessId targetProcess, CefProcessMessage message)
