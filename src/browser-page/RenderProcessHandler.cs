@@ -90,12 +90,12 @@ namespace browser_page
             liveClient.SetValue("desubscre", desubscre, CefV8PropertyAttribute.None);
             global.SetValue("_LiveClient", liveClient, CefV8PropertyAttribute.None);
 
-            CefV8Value obj2 = CefV8Value.CreateObject(null, null);
+            CefV8Value source = CefV8Value.CreateObject(null, null);
             var getSetting = CefV8Value.CreateFunction("get_setting", new GetSourceSettingHadlaer(callbackContent));
             var register = CefV8Value.CreateFunction("register", new RegisterHadlaer(callbackContent));
-            obj2.SetValue("get_setting", getSetting, CefV8PropertyAttribute.None);
-            obj2.SetValue("register", register, CefV8PropertyAttribute.None);
-            global.SetValue("_Source", obj2, CefV8PropertyAttribute.None);
+            source.SetValue("get_setting", getSetting, CefV8PropertyAttribute.None);
+            source.SetValue("register", register, CefV8PropertyAttribute.None);
+            global.SetValue("_Source", source, CefV8PropertyAttribute.None);
 
 
             base.OnContextCreated(browser, frame, context);
