@@ -37,9 +37,8 @@ namespace browser_page
 
         private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (e.ExceptionObject != null && e.ExceptionObject is Exception)
+            if (e.ExceptionObject is Exception exception)
             {
-                var exception = e.ExceptionObject as Exception;
                 logger.Error(exception.Message);
                 logger.Error(exception.StackTrace);
             }
